@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using MathPractice.Models;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
+using Border = System.Windows.Controls.Border;
 
 namespace MathPractice
 {
@@ -800,9 +801,6 @@ namespace MathPractice
 
                 if (saveFileDialog.ShowDialog() == true)
                 {
-                    // 设置EPPlus许可证上下文
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
                     using var package = new ExcelPackage();
                     var worksheet = package.Workbook.Worksheets.Add("练习题");
                     var answerSheet = package.Workbook.Worksheets.Add("答案");

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MathPractice
+{
+    public partial class App : Application
+    {
+    }
+}
