@@ -97,7 +97,7 @@ namespace MathPractice
                     int maxLength = 0;
                     foreach (var question in _questions)
                     {
-                        int questionLength = question.Expression.Length + question.Answer.ToString().Length;
+                        int questionLength = question.Expression.Length + question.Answer.Length;
                         maxLength = Math.Max(maxLength, questionLength);
                     }
                     
@@ -339,7 +339,7 @@ namespace MathPractice
                     var question = _questionGenerator.GenerateQuestion(type);
                     
                     // 计算题目的总长度（表达式长度 + 答案长度）
-                    int questionLength = question.Expression.Length + question.Answer.ToString().Length;
+                    int questionLength = question.Expression.Length + question.Answer.Length;
                     maxLength = Math.Max(maxLength, questionLength);
                     
                     _questions.Add(question);
