@@ -519,11 +519,11 @@ namespace MathPractice
                     return;
                 }
 
-                var currentQuestions = _questions.TakeWhile(q => q.IsAnswerVisible).Count();
-                if (currentQuestions < _questions.Count)
+                var visibleAnswerCount = _questions.TakeWhile(q => q.IsAnswerVisible).Count();
+                if (visibleAnswerCount < _questions.Count)
                 {
-                    _questions[currentQuestions].IsAnswerVisible = true;
-                    _currentAnswerIndex = currentQuestions + 1;
+                    _questions[visibleAnswerCount].IsAnswerVisible = true;
+                    _currentAnswerIndex = visibleAnswerCount + 1;
                     
                     // 如果是最后一个答案，更新按钮文本
                     if (_questions.All(q => q.IsAnswerVisible) && button != null)
