@@ -442,7 +442,7 @@ namespace MathPractice
                 fontSize = Math.Max(14, Math.Min(40, baseFontSize * scaleFactor));
 
                 // 在UI线程上更新字体大小
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
                 {
                     try
                     {
@@ -614,7 +614,7 @@ namespace MathPractice
                     return;
 
                 // 确保在UI线程上更新布局
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
                 {
                     try
                     {
@@ -679,7 +679,7 @@ namespace MathPractice
         {
             try
             {
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() => 
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => 
                 {
                 }));
             }
